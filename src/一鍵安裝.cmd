@@ -1,0 +1,3 @@
+@echo off
+"%~dp0Installer.exe" install "%~1"
+pause

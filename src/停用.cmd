@@ -1,0 +1,3 @@
+@echo off
+"%~dp0Installer.exe" disable "%~1"
+pause

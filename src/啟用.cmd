@@ -1,0 +1,3 @@
+@echo off
+"%~dp0Installer.exe" enable "%~1"
+pause
