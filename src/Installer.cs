@@ -272,8 +272,7 @@ internal static class Installer {
         sourceExe = Path.Combine(data, source + ".exe");
         if (!File.Exists(sourceExe) && source == Original) {
           if (current == Previous || current == V041 || current == Localized)
-          sourceExe = Path.Combine(directory, "zh-TW-data", "backups",
-            "6fd431b99a5f030de1a76abb5f0ee379152cd398ca3f6aa84974f5691a25b3f1.exe");
+          sourceExe = Path.Combine(directory, "zh-TW-data", "backups", Original + ".exe");
         }
         SafePath(sourceExe);
         Require(File.Exists(sourceExe) && Hash(sourceExe) == source, "找不到符合版本的原版備份，請在 Steam 驗證遊戲檔案。");
