@@ -89,8 +89,8 @@ internal static class Installer {
       input.Position = 0;
       byte[] prefix = ReadExact(src, (int)tablePosition);
       Require(Sha(prefix) == Prefix, "此版本的遊戲引擎需要新版漢化包。");
-      byte[] game84 = ReadExact(src, 84);
-      Require(game84.SequenceEqual(Member(z, "header")), "資源格式不同。");
+      byte[] header = ReadExact(src, 84);
+      Require(header.SequenceEqual(Member(z, "header")), "資源格式不同。");
       int count = src.ReadInt32(); Require(count > 0 && count < 100000, "資源數量有誤。");
       var assets = new List<Asset>();
       var byName = new Dictionary<string, Asset>(StringComparer.Ordinal);
@@ -156,7 +156,7 @@ internal static class Installer {
       using (var output = new FileStream(stage, FileMode.CreateNew, FileAccess.Write,
         FileShare.None, 1 << 20))
       using (var o = new BinaryWriter(output, Utf, true)) {
-        o.Write(prefix); o.Write(game84); o.Write(assets.Count);
+        o.Write(prefix); o.Write(header); o.Write(assets.Count);
         // Offsets are fixed before any data is written: each asset starts at prefix + 88 (84-byte
         // header plus 4-byte count) + the whole table, where an entry takes 4 + name bytes + 8 + 8
         // + 16. One 10-byte name gives 88 + 46 = 134 bytes after the prefix.
