@@ -140,8 +140,7 @@ internal static class Installer {
         var replacement = new Asset { Name = name, Size = finalSize, Md5 = finalMd5,
           Replacement = candidate };
         if (op == "edit") {
-          var old = byName[name];
-          old.Replacement = candidate;
+          byName[name].Replacement = candidate;
           changed.Add(name);
         } else {
           Require(existing.Add(name), "遊戲內已有同名資源。 " + name);
